@@ -11,7 +11,6 @@ using Android.Support.V7.App;
 using SyraDor.Vendas;
 using SyraDor.Geral;
 using SyraDor.DB.Local;
-using Android.Webkit;
 using SQLite;
 using Android.Preferences;
 using Android.Support.V7.Widget;

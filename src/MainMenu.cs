@@ -1,9 +1,9 @@
 using System;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Webkit;
 using Android.Widget;
 using Android.Views;
 using Android.Support.V7.Widget;
@@ -40,6 +40,36 @@ namespace SyraDor
             btnConf.Click += MenuConfiguracao;
             btnSair.Click += MenuSair;
 
+            MensagensCaixa();
+        }
+
+        //
+        //Busca em segundo plano as mensagens do caixa para o operador logado e as mostra num alerta
+        //
+        private async void MensagensCaixa()
+        {
+            BD.Sincronizacao sinc = new BD.Sincronizacao();
+            var mensagens = await Task.Run(async () => await sinc.MensagemCaixa(Vendas.VendaQmc.Instance.Usuario.idOperador));
+
+            if (mensagens == null || mensagens.Count == 0)
+                return;
+
+            string texto = "";
+            foreach (var msg in mensagens)
+                texto += msg.Criador + ": " + msg.obs + "\n";
+
+            var alert = new Android.Support.V7.App.AlertDialog.Builder(this);
+            alert.SetTitle("Mensagens do caixa");
+            alert.SetMessage(texto.TrimEnd());
+            alert.SetCancelable(false);
+            alert.SetPositiveButton("Ok", async (senderAlert, args) =>
+            {
+                //Marca as mensagens como lidas no servidor
+                foreach (var msg in mensagens)
+                    msg.Leitura = true;
+                await Task.Run(async () => { await sinc.LeituraMensagemCaixa(mensagens); });
+            });
+            alert.Show();
         }
 
         

@@ -12,7 +12,6 @@ using Android.Text;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using Android.Content.Res;
 using Android.Graphics;
 using SyraDor.Geral;
 using AlertDialog = Android.Support.V7.App.AlertDialog;

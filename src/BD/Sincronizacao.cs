@@ -531,7 +531,7 @@ namespace SyraDor.BD
                 UClasseDTO.ListVendaConferencia lstVenda = await recVenda.Receber();
 
                 bool conferenciaDetalhada = Geral.OperacoesString.GetConfig("SCHF", "AGRUPARCONFERENCIA", "1") == "0";
-                ReceberItens recItens = new ReceberItens(idQmc, conferenciaDetalhada);
+                ReceberItens recItens = new ReceberItens(idQmc, !conferenciaDetalhada);
                 recItens.DadosConexao = JsonConn;                
                 recItens.WebService = conn.hostConexao;
                 UClasseDTO.ListItensVendasConferencia lstItens = await recItens.Receber();

@@ -4,7 +4,7 @@ using System.Linq;
 using Android.Graphics;
 using Android.Util;
 using System.Reflection;
-using SyraDor.BD.UClasseDTO;
+using static SyraDor.BD.UClasseDTO;
 using System.Collections.Generic;
 
 namespace SyraDor.Geral

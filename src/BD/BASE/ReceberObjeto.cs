@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using SyraDor.Sincronizacao;
+using static SyraDor.BD.Sincronizacao;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
