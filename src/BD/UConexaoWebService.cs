@@ -10,8 +10,8 @@ namespace SyraDor.BD
     //
     public class UConexaoWebService
     {
-        //Um só cliente HTTP para todo o aplicativo; o tempo limite é menor que o minuto que os chamadores aguardam
-        private static readonly HttpClient cliente = new HttpClient { Timeout = TimeSpan.FromSeconds(50) };
+        //Um só cliente HTTP para todo o aplicativo
+        private static readonly HttpClient cliente = new HttpClient();
 
         private volatile string _stringRetorno = "";
 
@@ -41,8 +41,6 @@ namespace SyraDor.BD
 
                     if (!resposta.IsSuccessStatusCode)
                         _stringRetorno = "ERRO: HTTP " + (int)resposta.StatusCode + " " + resposta.ReasonPhrase + (String.IsNullOrWhiteSpace(corpo) ? "" : " - " + corpo.Trim());
-                    else if (String.IsNullOrEmpty(corpo))
-                        _stringRetorno = "ERRO: resposta vazia do servidor";
                     else
                         _stringRetorno = corpo;
                 }

@@ -74,8 +74,8 @@ namespace SyraDor.Vendas
         //
         public void AddItem()
         {
-            //Item novo (ou com id já usado por outro item) recebe o próximo id livre
-            if (Item.idItem == 0 || Itens.Any(i => i.idItem == Item.idItem && i != Item))
+            //Item novo recebe o próximo id livre
+            if (Item.idItem == 0)
                 Item.idItem = (Itens.Count > 0 ? Itens.Max(i => i.idItem) : 0) + 1;
 
             //Mantém a ordem dos ids: um item reaberto volta para o seu lugar
@@ -168,8 +168,7 @@ namespace SyraDor.Vendas
                     lista.Add(imp);
                 }
 
-                double qtde = item.Qtde > 0 ? item.Qtde : 1;
-                imp.Conteudo.Append(qtde.ToString("0.###") + " x " + Escapar(item.Nome) + "\n");
+                imp.Conteudo.Append(item.Qtde.ToString("0.###") + " x " + Escapar(item.Nome) + "\n");
 
                 if (item.ListaSabores.Count == 0)
                 {
