@@ -217,7 +217,7 @@ namespace Android.OS
         {
             get
             {
-                var pasta = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "sdcard");
+                var pasta = Path.Combine(System.Environment.GetEnvironmentVariable("HOME"), "sdcard");
                 Directory.CreateDirectory(pasta);
                 return new Java.IO.File(pasta);
             }
