@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading.Tasks;
 using Android.App;
 using Android.Content.PM;
 using Android.OS;
@@ -10,7 +9,6 @@ using Android.Widget;
 using SyraDor.BD;
 using SyraDor.DB.Local;
 using SyraDor.Geral;
-using AlertDialog = Android.Support.V7.App.AlertDialog;
 
 namespace SyraDor
 {
@@ -60,15 +58,7 @@ namespace SyraDor
             Sincronizacao sinc = new Sincronizacao();
             UClasseDTO.DTOVendaConferencia conferencia = null;
 
-            AlertDialog.Builder builder = new AlertDialog.Builder(this);
-            builder.SetTitle("Aguarde");
-            builder.SetMessage("Buscando a conferência...");
-            builder.SetCancelable(false);
-            var alert = builder.Show();
-
-            await Task.Run(async () => { conferencia = await sinc.Conferencia(qmc.idQmc); });
-
-            alert.Cancel();
+            await Utils.Aguardar(this, "Aguarde", "Buscando a conferência...", async () => { conferencia = await sinc.Conferencia(qmc.idQmc); });
 
             if (sinc.ErroSincronizacao)
             {
@@ -106,15 +96,7 @@ namespace SyraDor
 
             Sincronizacao sinc = new Sincronizacao();
 
-            AlertDialog.Builder builder = new AlertDialog.Builder(this);
-            builder.SetTitle("Aguarde");
-            builder.SetMessage("Enviando a conferência...");
-            builder.SetCancelable(false);
-            var alert = builder.Show();
-
-            await Task.Run(async () => { await sinc.EnviarConferencia(qmc.idQmc); });
-
-            alert.Cancel();
+            await Utils.Aguardar(this, "Aguarde", "Enviando a conferência...", () => sinc.EnviarConferencia(qmc.idQmc));
 
             if (sinc.ErroSincronizacao)
                 Utils.CreateAlert(this, "Erro", "Erro ao enviar a conferência.\n" + sinc.Erro.ToString(), "Ok", null, null, null, null, null, true).Show();

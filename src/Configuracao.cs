@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using Android.App;
 using Android.Content.PM;
 using Android.OS;
@@ -7,7 +6,6 @@ using Android.Preferences;
 using Android.Support.V7.App;
 using Android.Widget;
 using SyraDor.Geral;
-using AlertDialog = Android.Support.V7.App.AlertDialog;
 
 namespace SyraDor
 {
@@ -33,15 +31,7 @@ namespace SyraDor
         {
             BD.Sincronizacao sinc = new BD.Sincronizacao();
 
-            AlertDialog.Builder builder = new AlertDialog.Builder(this);
-            builder.SetTitle("Sincronizando");
-            builder.SetMessage("Sincronizando com o servidor...");
-            builder.SetCancelable(false);
-            var alert = builder.Show();
-
-            await Task.Run(async () => { await sinc.Sincronizar(); });
-
-            alert.Cancel();
+            await Utils.Aguardar(this, "Sincronizando", "Sincronizando com o servidor...", sinc.Sincronizar);
 
             if (sinc.ErroSincronizacao)
                 Utils.CreateAlert(this, "Erro", "Erro ao sincronizar.\n" + sinc.Erro.ToString(), "Ok", null, null, null, null, null, true).Show();
@@ -56,17 +46,9 @@ namespace SyraDor
 
             BD.Sincronizacao sinc = new BD.Sincronizacao();
 
-            AlertDialog.Builder builder = new AlertDialog.Builder(this);
-            builder.SetTitle("Atualizando");
-            builder.SetMessage("Atualizando imagens...");
-            builder.SetCancelable(false);
-            var alert = builder.Show();
-
             try
             {
-                await Task.Run(async () => { await sinc.AtualizarImagens(); });
-
-                alert.Cancel();
+                await Utils.Aguardar(this, "Atualizando", "Atualizando imagens...", sinc.AtualizarImagens);
 
                 if (sinc.ErroSincronizacao)
                     Utils.CreateAlert(this, "Erro", "Erro ao atualizar imagens.\n" + sinc.Erro.ToString(), "Ok", null, null, null, null, null, true).Show();
@@ -76,7 +58,6 @@ namespace SyraDor
             catch (Exception ex)
             {
                 //AtualizarImagens não trata as próprias exceções
-                alert.Cancel();
                 Utils.CreateAlert(this, "Erro", "Erro ao atualizar imagens.\n" + ex.Message, "Ok", null, null, null, null, null, true).Show();
             }
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using Android.App;
 using Android.Content.PM;
 using Android.OS;
@@ -7,7 +6,6 @@ using Android.Support.V7.App;
 using Android.Widget;
 using SyraDor.DB.Local;
 using SyraDor.Geral;
-using AlertDialog = Android.Support.V7.App.AlertDialog;
 
 namespace SyraDor
 {
@@ -61,15 +59,7 @@ namespace SyraDor
             //Sincroniza os dados com o servidor
             BD.Sincronizacao sinc = new BD.Sincronizacao();
 
-            AlertDialog.Builder builder = new AlertDialog.Builder(this);
-            builder.SetTitle("Sincronizando");
-            builder.SetMessage("Sincronizando com o servidor...");
-            builder.SetCancelable(false);
-            var alert = builder.Show();
-
-            await Task.Run(async () => { await sinc.Sincronizar(); });
-
-            alert.Cancel();
+            await Utils.Aguardar(this, "Sincronizando", "Sincronizando com o servidor...", sinc.Sincronizar);
 
             if (sinc.ErroSincronizacao)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Net;
@@ -42,6 +43,23 @@ namespace SyraDor.Geral
             alert.SetCancelable(cancelable);
 
             return alert.Create();
+        }
+
+        //
+        //Mostra um alerta de espera (não cancelável) enquanto a ação roda fora da thread de UI
+        //
+        public static async Task Aguardar(Context act, string title, string message, Func<Task> acao)
+        {
+            var alert = CreateAlert(act, title, message, null, null, null, null, null, null, false);
+            alert.Show();
+            try
+            {
+                await Task.Run(acao);
+            }
+            finally
+            {
+                alert.Cancel();
+            }
         }
 
         public static void SaveToFile(string fileName, string text)

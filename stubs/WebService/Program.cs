@@ -56,10 +56,7 @@ static class Program
                 resposta = "ERRO: " + e.Message;
             }
         }
-        string resumo = query.Replace('\n', ' ');
-        if (resumo.Length > 100) resumo = resumo.Substring(0, 100) + "...";
-        string resultado = resposta.StartsWith("ERRO") ? resposta : resposta.Substring(0, resposta.IndexOf(',') > 0 ? resposta.IndexOf(',') : resposta.Length) + "}";
-        Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath + " " + resumo + " -> " + resultado);
+        Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath + " " + Resumo(query) + " -> " + Resumo(resposta));
         try
         {
             byte[] bytes = Encoding.UTF8.GetBytes(resposta);
@@ -73,6 +70,12 @@ static class Program
         {
             Console.WriteLine("  could not answer: " + e.Message);
         }
+    }
+
+    static string Resumo(string texto)
+    {
+        texto = texto.Replace('\n', ' ');
+        return texto.Length > 100 ? texto.Substring(0, 100) + "..." : texto;
     }
 
     static string Campo(JsonElement conn, string nome) =>
