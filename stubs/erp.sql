@@ -239,7 +239,7 @@ INSERT INTO configuracoes (grupo, chave, valor) VALUES
   ('VENDAS', 'IDESTOQUEPADRAOVENDA', '1');
 
 INSERT INTO pessoas VALUES (2, 'Demo Garçom', 5.00);
-INSERT INTO acesso_operadores VALUES (1, 'demo', 0);
+INSERT INTO acesso_operadores VALUES (1, 'demo', 0), (2, 'caixa', 0);
 INSERT INTO setores_por_operador (idOperador, idPessoa, senhaMobile) VALUES (1, 2, 'demo');
 
 INSERT INTO grupo_produtos VALUES
@@ -281,4 +281,4 @@ INSERT INTO itens_vendas (idVenda, idItem, idProduto, idTabelaPreco, qtde, custo
 INSERT INTO contas (tpOrigem, idOrigem, valor) VALUES ('VEN', 1, 5.00);
 INSERT INTO sequencias VALUES ('vendas', 1), ('impressao_cozinhas', 0);
 
-INSERT INTO mensagem_caixa (`status`, idCriador, idOperador, obs) VALUES ('A', 1, 1, 'Favor conferir o troco da mesa 10.');
+INSERT INTO mensagem_caixa (`status`, idCriador, idOperador, obs) VALUES ('A', 2, 1, 'Favor conferir o troco da mesa 10.');

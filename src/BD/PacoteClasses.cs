@@ -158,7 +158,7 @@ namespace SyraDor.BD
                 "m.obs, " +
                 "a.login AS Criador " +
             "FROM mensagem_caixa m " +
-                "JOIN acesso_operadores a ON(a.idOperador = m.idOperador) " +
+                "JOIN acesso_operadores a ON(a.idOperador = m.idCriador) " +
             "WHERE m.`status` = 'A' " +
                 "AND m.idOperador = " + idOperador + " " +
             "ORDER BY m.idMensagemCaixa";

@@ -87,10 +87,10 @@ namespace SyraDor.Tests
         [Fact]
         public void MensagemDoCaixa_MostradaEMarcadaComoLida()
         {
-            var id = Aparelho.Erp("INSERT INTO mensagem_caixa(`status`, idCriador, idOperador, dtLancamento, obs) VALUES ('A', 1, 1, NOW(), 'Troco da mesa 3'); SELECT LAST_INSERT_ID()");
+            var id = Aparelho.Erp("INSERT INTO mensagem_caixa(`status`, idCriador, idOperador, dtLancamento, obs) VALUES ('A', 2, 1, NOW(), 'Troco da mesa 3'); SELECT LAST_INSERT_ID()");
             using var a = new Aparelho();
             Assert.Contains("Mensagens do caixa", a.Faz("click btnLogar"));
-            Assert.Contains("Troco da mesa 3", a.Tela);
+            Assert.Contains("caixa: Troco da mesa 3", a.Tela);
 
             a.Faz("press Ok");
             Assert.Equal("F", Aparelho.Erp("SELECT `status` FROM mensagem_caixa WHERE idMensagemCaixa = " + id));
