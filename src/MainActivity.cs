@@ -145,6 +145,8 @@ namespace SyraDor
                 venda.Usuario.idOperador = lq.idOperador;
                 venda.Usuario.comissaoVenda = lq.comissaoVenda;
                 venda.Usuario.login = lq.login;
+                if (checkLembrar.Checked)
+                    LembrarSenha(null, null); //Guarda o login e a senha com que entrou
                 StartActivity(new Intent(this, typeof(MainMenu)));   
             }
             else

@@ -135,8 +135,6 @@ namespace SyraDor
         protected override void OnPause()
         {
             base.OnPause();
-
-            this.Finish();
         }
 
 

@@ -414,10 +414,10 @@ namespace SyraDor
                 return;
             }
 
-            if (Int32.Parse(produtoQuantidade.Text) < 2)
+            if (Convert.ToDouble(produtoQuantidade.Text) < 2)
                 return;
 
-            produtoQuantidade.Text = (Int32.Parse(produtoQuantidade.Text) - 1).ToString();
+            produtoQuantidade.Text = (Convert.ToDouble(produtoQuantidade.Text) - 1).ToString();
         }
         private void QuantidadeMais(object sender, EventArgs e)
         {
@@ -427,7 +427,7 @@ namespace SyraDor
                 return;
             }
             
-            produtoQuantidade.Text = (Int32.Parse(produtoQuantidade.Text) + 1).ToString();
+            produtoQuantidade.Text = (Convert.ToDouble(produtoQuantidade.Text) + 1).ToString();
         }
         private void Limpar(object sender, EventArgs e)
         {
@@ -590,12 +590,14 @@ namespace SyraDor
                                 ValVenda = Convert.ToDouble(pt.valor)
                             };
                 }
+                lista = lista.ToList();
 
 
             }
             catch
             {
                 Toast.MakeText(this, "Erro ao carregar vendas", ToastLength.Long).Show();
+                lista = new List<Vendas.OpcionaisQmc>();
             }
             return lista.ToList();
         }

@@ -10,8 +10,8 @@ namespace SyraDor.BD
     //
     public class UConexaoWebService
     {
-        //Um só cliente HTTP para todo o aplicativo
-        private static readonly HttpClient cliente = new HttpClient();
+        //Um só cliente HTTP para todo o aplicativo; desiste antes do minuto em que os chamadores aguardam StringRetorno
+        private static readonly HttpClient cliente = new HttpClient { Timeout = TimeSpan.FromSeconds(55) };
 
         private volatile string _stringRetorno = "";
 
@@ -42,7 +42,7 @@ namespace SyraDor.BD
                     if (!resposta.IsSuccessStatusCode)
                         _stringRetorno = "ERRO: HTTP " + (int)resposta.StatusCode + " " + resposta.ReasonPhrase + (String.IsNullOrWhiteSpace(corpo) ? "" : " - " + corpo.Trim());
                     else
-                        _stringRetorno = corpo;
+                        _stringRetorno = corpo == "" ? "ERRO: resposta vazia do servidor" : corpo;
                 }
             }
             catch (Exception e)

@@ -140,8 +140,8 @@ namespace SyraDor.Geral
 
                 return new Coordenada
                 {
-                    Latitude = Convert.ToDouble(vLocation[0]),
-                    Longitude = Convert.ToDouble(vLocation[1])
+                    Latitude = Convert.ToDouble(vLocation[0], System.Globalization.CultureInfo.GetCultureInfo("pt-BR")),
+                    Longitude = Convert.ToDouble(vLocation[1], System.Globalization.CultureInfo.GetCultureInfo("pt-BR"))
 
                 };
             }

@@ -51,7 +51,7 @@ namespace SyraDor.Tests
         }
 
         //Preenche a tela de conexão e salva (o app sincroniza)
-        public string Conectar(string senha = "chef") => Faz("type edtHostConexao " + Servico, "type edtHostName 127.0.0.1",
+        public string Conectar(string senha = "chef", string servico = Servico) => Faz("type edtHostConexao " + servico, "type edtHostName 127.0.0.1",
             "type edtDatabase veldatix", "type edtUsername chef", "type edtPassword " + senha, "click btnSalvarConexao");
 
         //Login demo/demo; fecha as mensagens do caixa se houver

@@ -98,6 +98,9 @@ namespace SyraDor.Tests
             Assert.True(coordenada.Valida);
             Assert.Equal(-46.63, coordenada.Longitude);
             Assert.False(OperacoesString.Coordenadas("sem sinal").Valida);
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            Assert.Equal(-23.55, OperacoesString.Coordenadas("-23.55, -46.63").Latitude);
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
 
             OperacoesString.SetConfig("schf", "teste", "abc");
             OperacoesString.SetConfig("SCHF", "TESTE", "def");

@@ -1,5 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using SyraDor.DB.Local;
 using SyraDor.Vendas;
 using Xunit;
@@ -34,6 +37,14 @@ namespace SyraDor.Tests
             a.Faz("click btnSenha");
             Assert.Contains("ERRO: Access denied", a.Conectar("errada"));
             Assert.Equal(0, MyDB.Conn.Table<MyDB.Operadores>().Count());
+
+            //Servidor que responde 200 sem corpo: erro, sem esperar o minuto inteiro
+            using var vazio = new HttpListener();
+            vazio.Prefixes.Add("http://127.0.0.1:8099/");
+            vazio.Start();
+            Task.Run(() => { while (true) vazio.GetContext().Response.Close(); });
+            a.Faz("press Ok");
+            Assert.Contains("ERRO: resposta vazia do servidor", a.Conectar(servico: "http://127.0.0.1:8099/"));
 
             a.Faz("press Ok");
             Assert.Contains("Conexão salva e dados sincronizados!", a.Conectar());
@@ -136,14 +147,16 @@ namespace SyraDor.Tests
         {
             using var a = new Aparelho();
             a.Entrar();
-            a.AbrirMesa("5");
+            a.Faz("click btnMenuVenda", "type edtVendaMesa 5", "type edtVendaCliente Ana\\", "click btnVendaAbrir");
             a.Faz("click R2", "click enter", "click Adicionar", "click Bacon", "press Confirmar", "click Obs", "type Descricao sem cebola", "press Ok");
-            Assert.Contains("valorTotal TextView \"R$ 38,50\"", a.Faz("click R2"));
+            Assert.Contains("produtoQuantidade EditText \"2,5\"", a.Faz("click R1", "click virgula", "click R5", "click qtdMais"));
+            Assert.Contains("valorTotal TextView \"R$ 38,50\"", a.Faz("type produtoQuantidade 2"));
             a.Faz("click enter", "press Sim");
             a.Faz("click R1", "click enter", "click enter", "select itemSelector 1", "press Sim");
 
             Assert.Contains("Pedido enviado com sucesso!", a.Faz("click enviar"));
             var venda = Aparelho.Erp("SELECT idVenda FROM vendas WHERE idQmc = 25 AND idVendedor = 2");
+            Assert.Equal("Ana\\", Aparelho.Erp("SELECT razaoSocial FROM vendas WHERE idVenda = " + venda));
             Assert.Equal("X-Burguer,2.0000,sem cebola;Bacon,1.0000,;Coca-Cola,1.0000,", Aparelho.Erp(
                 "SELECT GROUP_CONCAT(CONCAT_WS(',', nome, qtde, COALESCE(obs, '')) ORDER BY idItem SEPARATOR ';') FROM itens_vendas WHERE idVenda = " + venda));
             Assert.Equal("1", Aparelho.Erp("SELECT vinculo FROM itens_vendas WHERE idVenda = " + venda + " AND nome = 'Coca-Cola'"));
@@ -242,8 +255,14 @@ namespace SyraDor.Tests
             Assert.Equal(1, MyDB.Conn.Table<MyDB.ProdutosImagem>().Count());
             Assert.Contains("\"Limite\":\"5\"", File.ReadAllText(Path.Combine(a.Home, "Documents", "shared_prefs.json")));
 
-            a.Faz("press Ok", "back");
-            a.Entrar();
+            //Servidor que não responde: erro de tempo esgotado antes do minuto de espera
+            var mudo = new TcpListener(IPAddress.Loopback, 0);
+            mudo.Start();
+            MyDB.Conn.Execute("UPDATE conexao SET hostConexao = ? WHERE Id = 0", "http://127.0.0.1:" + ((IPEndPoint)mudo.LocalEndpoint).Port + "/");
+            Assert.Contains("HttpClient.Timeout", a.Faz("press Ok", "click btnConfigImagens"));
+            mudo.Stop();
+
+            Assert.Contains("== MainMenu", a.Faz("press Ok", "back"));
             a.Faz("click btnMenuCardapio", "longclick cardapioPanel 0");
             Assert.Contains("imageViewCardapio ImageView imagem 1x1", a.Faz("press Sim"));
         }
