@@ -203,7 +203,7 @@ namespace SyraDor.Vendas
         }
 
         //Texto vai entre aspas simples no SQL: escapa barra e aspas (nunca gera '')
-        private static string Escapar(string texto)
+        internal static string Escapar(string texto)
         {
             return (texto ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
         }
