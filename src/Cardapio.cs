@@ -101,7 +101,7 @@ namespace SyraDor
                     Utils.CreateAlert(cont, "", "Deseja visualizar a imagem?", "Sim", (object g, DialogClickEventArgs j) => 
                     {
                         int position = mRecyclerView.GetChildAdapterPosition(item);
-                        IEnumerable<ProdutosImagem> imagens = DB.Local.MyDB.Conn.Table<ProdutosImagem>().AsEnumerable().Where(s => s.idProduto == (int)items[position].idProduto);
+                        IEnumerable<ProdutosImagem> imagens = DB.Local.MyDB.Conn.Table<ProdutosImagem>().AsEnumerable().Where(s => s.idProduto == items[position].idProduto);
 
                         if(imagens.Count() == 0)
                             Utils.CreateAlert(cont, "", "Este produto nao possui imagem",null, null, null, null, null, null, true).Show();
@@ -175,7 +175,7 @@ namespace SyraDor
                         {
                             idProduto = f.idProduto,
                             Nome = f.nome,
-                            Valor = Convert.ToDouble(f.valVenda),
+                            Valor = f.valVenda,
                             Fracionado = g.tpFracionado
                         });
                 }
@@ -186,7 +186,7 @@ namespace SyraDor
                                 {
                                     idProduto = f.idProduto,
                                     Nome = f.nome,
-                                    Valor = Convert.ToDouble(f.valVenda),
+                                    Valor = f.valVenda,
                                     Fracionado = g.tpFracionado
                                 });
                 }

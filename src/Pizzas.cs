@@ -71,7 +71,7 @@ namespace SyraDor
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Android.App.Result resultCode, Intent data)
         {
-            if (requestCode != RequestID || (int)resultCode != (int)Result.Ok)
+            if (requestCode != RequestID || resultCode != Result.Ok)
                 return;
 
             long idProduto = data.GetIntExtra("produtoId", 0);
@@ -87,9 +87,9 @@ namespace SyraDor
                          {
                              idEstoque = idEstoque, dtInclusao = DateTime.Now, idProduto = f.idProduto,
                              Nome = f.nome, un = f.un, tipo = g.tipo, tpFracionado = g.tpFracionado,
-                             custoUn = Convert.ToDouble(f.custo), ValUn = tamanho.qtdeFatias * pt.valor,
-                             vAquisicao = Convert.ToDouble(f.valAquisicao), cstICMS = f.cstICMS,
-                             pICMS = Convert.ToDouble(f.pICMS), obs = "", cancelado = "N"
+                             custoUn = f.custo, ValUn = tamanho.qtdeFatias * pt.valor,
+                             vAquisicao = f.valAquisicao, cstICMS = f.cstICMS,
+                             pICMS = f.pICMS, obs = "", cancelado = "N"
                          }).FirstOrDefault();
 
             if (sabor == null)

@@ -499,10 +499,10 @@ namespace SyraDor
                               tpFracionado = g.tpFracionado,
                               tipo = g.tipo,
                               cstICMS = f.cstICMS,
-                              pICMS = Convert.ToDouble(f.pICMS),
-                              custo = Convert.ToDouble(f.custo),
-                              valAquisicao = Convert.ToDouble(f.valAquisicao),
-                              valVenda = Convert.ToDouble(f.valVenda)
+                              pICMS = f.pICMS,
+                              custo = f.custo,
+                              valAquisicao = f.valAquisicao,
+                              valVenda = f.valVenda
                           };
 
             
@@ -573,7 +573,7 @@ namespace SyraDor
                                 IdOpcional = f.idOpcional,
                                 Nome = p.nome,
                                 Qtde = 1,
-                                ValVenda = Convert.ToDouble(p.valVenda)
+                                ValVenda = p.valVenda
                             };
                 }
                 else
@@ -587,7 +587,7 @@ namespace SyraDor
                                 IdOpcional = f.idOpcional,
                                 Nome = p.nome,
                                 Qtde = 1,
-                                ValVenda = Convert.ToDouble(pt.valor)
+                                ValVenda = pt.valor
                             };
                 }
                 lista = lista.ToList();
@@ -670,11 +670,11 @@ namespace SyraDor
         }
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Android.App.Result resultCode, Intent data)
         {
-            if (requestCode == RequestID && (int)resultCode == (int)Result.Ok)
+            if (requestCode == RequestID && resultCode == Result.Ok)
             {
                 produtoCodigo.Text = data.GetIntExtra("produtoId", 1).ToString() ?? "";
             }
-            else if (requestCode == RequestIDRevisar && (int)resultCode == (int)Result.Ok)
+            else if (requestCode == RequestIDRevisar && resultCode == Result.Ok)
             {
                 //Atualiza o codigo do produto com o id
                 int itemId = data.GetIntExtra("itemId", -1);

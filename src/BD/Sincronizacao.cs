@@ -399,7 +399,7 @@ namespace SyraDor.BD
             }
 
             
-            if (this.sIdProdutos.ToList().Count() > 1)
+            if (this.sIdProdutos.Length > 1)
             {
                 this.sIdProdutos = this.sIdProdutos.Remove(0, 2);
             }

@@ -49,7 +49,7 @@ namespace SyraDor.Vendas
 
         public string ValorOpcional
         {
-            get { return "R$ " + Convert.ToDouble(this.ValVenda).ToString("0.00"); }
+            get { return "R$ " + this.ValVenda.ToString("0.00"); }
         }
     }
 }
