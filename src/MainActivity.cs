@@ -82,7 +82,7 @@ namespace SyraDor
             }
 
             var path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "serv.db");
-            MyDB db = new MyDB(path);
+            new MyDB(path);
 
             operadores = MyDB.Conn.Table<MyDB.Operadores>();
 
@@ -284,7 +284,7 @@ namespace SyraDor
                 var conect = MyDB.GetConexao();
                 if (conect.hostConexao != null && conect.hostConexao.Equals("http://legacy-host.example/winphone2mysql/index.php/main"))
                 {
-                    var query = MyDB.Conn.Query<MyDB.Conexao>("UPDATE conexao SET hostConexao = 'http://service-host.example/winphone2mysql/index.php/main' WHERE Id = " + 0);
+                    MyDB.Conn.Query<MyDB.Conexao>("UPDATE conexao SET hostConexao = 'http://service-host.example/winphone2mysql/index.php/main' WHERE Id = " + 0);
                 }
 
             }

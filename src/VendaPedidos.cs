@@ -136,7 +136,6 @@ namespace SyraDor
             FindViewById<Button>(Resource.Id.R7).Click += VendaPedidos_Click;
             FindViewById<Button>(Resource.Id.R8).Click += VendaPedidos_Click;
             FindViewById<Button>(Resource.Id.R9).Click += VendaPedidos_Click;
-            var b = FindViewById<Button>(Resource.Id.pizza);
 
         }
         private void Virgula(object sender, EventArgs e)

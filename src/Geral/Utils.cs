@@ -77,7 +77,7 @@ namespace SyraDor.Geral
 
             using (var streamReader = new StreamReader(path))
             {
-                var fileContent = streamReader.ReadToEnd();
+                streamReader.ReadToEnd();
 
             }
 
