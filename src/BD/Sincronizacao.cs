@@ -152,13 +152,13 @@ namespace SyraDor.BD
                         lstCmds.Add("SET @IdPizza = @IdPizza + 1;\n");
 
                         
-                        bool flag = true;
+                        bool primeiroSabor = true;
 
                         
                         foreach (SyraDor.Vendas.ItensVendasQmc sabor in item.ListaSabores)
                         {
                             lstCmds.Add("SET @UltimoItem = @UltimoItem + 1;\n");
-                            if (flag)
+                            if (primeiroSabor)
                             {
                                 lstCmds.Add("SET @UltimoItem" + item.idItem.ToString() + " = @UltimoItem;\n");
                             }
@@ -175,7 +175,7 @@ namespace SyraDor.BD
 
                             }
 
-                            flag = false;
+                            primeiroSabor = false;
                         }
                     }
                 }
@@ -475,11 +475,11 @@ namespace SyraDor.BD
 
 
             String stringJSON = enviar.StringRetorno;
-            UClasseDTO.ListImagens listImgens = Newtonsoft.Json.JsonConvert.DeserializeObject<UClasseDTO.ListImagens>(stringJSON);
+            UClasseDTO.ListImagens listImagens = Newtonsoft.Json.JsonConvert.DeserializeObject<UClasseDTO.ListImagens>(stringJSON);
 
-            for (int i = 0; i < Convert.ToInt32(listImgens.num_rows); i++)
+            for (int i = 0; i < Convert.ToInt32(listImagens.num_rows); i++)
             {
-                UClasseDTO.DTOImagens imagem = listImgens.result[i];
+                UClasseDTO.DTOImagens imagem = listImagens.result[i];
 
                 if (imagem.Base64 != "" && imagem.Base64 != null)
                 {
@@ -513,26 +513,26 @@ namespace SyraDor.BD
                 this.Limpar();
                 DB.Local.MyDB.Conexao conn = DB.Local.MyDB.GetConexao();
                 Conn dadosConn = new Conn();
-                JsonConn JsonConn = new JsonConn();
+                JsonConn json = new JsonConn();
 
                 dadosConn.hostname = conn.hostName;
                 dadosConn.database = conn.database;
                 dadosConn.username = conn.username;
                 dadosConn.password = conn.password;
 
-                JsonConn.conn = dadosConn;
+                json.conn = dadosConn;
 
 
 
                 
                 ReceberVenda recVenda = new ReceberVenda(idQmc);
-                recVenda.DadosConexao = JsonConn;
+                recVenda.DadosConexao = json;
                 recVenda.WebService = conn.hostConexao;
                 UClasseDTO.ListVendaConferencia lstVenda = await recVenda.Receber();
 
                 bool conferenciaDetalhada = Geral.OperacoesString.GetConfig("SCHF", "AGRUPARCONFERENCIA", "1") == "0";
                 ReceberItens recItens = new ReceberItens(idQmc, !conferenciaDetalhada);
-                recItens.DadosConexao = JsonConn;                
+                recItens.DadosConexao = json;                
                 recItens.WebService = conn.hostConexao;
                 UClasseDTO.ListItensVendasConferencia lstItens = await recItens.Receber();
 
@@ -563,23 +563,23 @@ namespace SyraDor.BD
                 this.Limpar();
                 DB.Local.MyDB.Conexao conn = DB.Local.MyDB.GetConexao();
                 Conn dadosConn = new Conn();
-                JsonConn JsonConn = new JsonConn();
+                JsonConn json = new JsonConn();
 
                 dadosConn.hostname = conn.hostName;
                 dadosConn.database = conn.database;
                 dadosConn.username = conn.username;
                 dadosConn.password = conn.password;
 
-                JsonConn.conn = dadosConn;
+                json.conn = dadosConn;
                                 
-                ReceberMensagem recVenda = new ReceberMensagem(idOperador);
-                recVenda.DadosConexao = JsonConn;
-                recVenda.WebService = conn.hostConexao;
-                UClasseDTO.ListMensagemCaixa lstVenda = await recVenda.Receber();
+                ReceberMensagem recMensagem = new ReceberMensagem(idOperador);
+                recMensagem.DadosConexao = json;
+                recMensagem.WebService = conn.hostConexao;
+                UClasseDTO.ListMensagemCaixa lstMensagem = await recMensagem.Receber();
                 
 
                 
-                return lstVenda.result;
+                return lstMensagem.result;
 
             }
             catch (Exception e)
@@ -667,26 +667,26 @@ namespace SyraDor.BD
                 this.Limpar();
                 DB.Local.MyDB.Conexao conn = DB.Local.MyDB.GetConexao();
                 Conn dadosConn = new Conn();
-                JsonConn JsonConn = new JsonConn();
+                JsonConn json = new JsonConn();
 
                 dadosConn.hostname = conn.hostName;
                 dadosConn.database = conn.database;
                 dadosConn.username = conn.username;
                 dadosConn.password = conn.password;
 
-                JsonConn.conn = dadosConn;
+                json.conn = dadosConn;
 
 
 
                 
                 ReceberComposicao recComposicao = new ReceberComposicao();
-                recComposicao.DadosConexao = JsonConn;
+                recComposicao.DadosConexao = json;
                 recComposicao.WebService = conn.hostConexao;
                 this.lstComposicao = await recComposicao.Receber();
 
                 
                 ReceberConfiguracao recConfiguracao = new ReceberConfiguracao();
-                recConfiguracao.DadosConexao = JsonConn;
+                recConfiguracao.DadosConexao = json;
                 recConfiguracao.WebService = conn.hostConexao;
                 this.lstConfiguracoes = await recConfiguracao.Receber();
 
@@ -696,55 +696,55 @@ namespace SyraDor.BD
 
                 
                 ReceberGrupoProdutos recGrupoProdutos = new ReceberGrupoProdutos();
-                recGrupoProdutos.DadosConexao = JsonConn;
+                recGrupoProdutos.DadosConexao = json;
                 recGrupoProdutos.WebService = conn.hostConexao;
                 this.lstGrupoProdutos = await recGrupoProdutos.Receber();
 
                 
                 ReceberProdutos recProdutos = new ReceberProdutos(IdTabelaPreco);
-                recProdutos.DadosConexao = JsonConn;
+                recProdutos.DadosConexao = json;
                 recProdutos.WebService = conn.hostConexao;
                 this.lstProdutos = await recProdutos.Receber();
 
                 
                 ReceberOperadores recOperadores = new ReceberOperadores();
-                recOperadores.DadosConexao = JsonConn;
+                recOperadores.DadosConexao = json;
                 recOperadores.WebService = conn.hostConexao;
                 this.lstOperadores = await recOperadores.Receber();
 
                 
                 ReceberProdutosOpcionais recProdutosOpcionais = new ReceberProdutosOpcionais();
-                recProdutosOpcionais.DadosConexao = JsonConn;
+                recProdutosOpcionais.DadosConexao = json;
                 recProdutosOpcionais.WebService = conn.hostConexao;
                 this.lstProdutosOpcionais = await recProdutosOpcionais.Receber();
 
                 
                 ReceberTamanho recTamanho = new ReceberTamanho();
-                recTamanho.DadosConexao = JsonConn;
+                recTamanho.DadosConexao = json;
                 recTamanho.WebService = conn.hostConexao;
                 this.lstTamanho = await recTamanho.Receber();
 
                 
                 ReceberProdutosTamanho recProdutosTamanho = new ReceberProdutosTamanho();
-                recProdutosTamanho.DadosConexao = JsonConn;
+                recProdutosTamanho.DadosConexao = json;
                 recProdutosTamanho.WebService = conn.hostConexao;
                 this.lstProdutosTamanho = await recProdutosTamanho.Receber();
 
                 
                 ReceberTabelaPreco recTabelaPrecos = new ReceberTabelaPreco();
-                recTabelaPrecos.DadosConexao = JsonConn;
+                recTabelaPrecos.DadosConexao = json;
                 recTabelaPrecos.WebService = conn.hostConexao;
                 this.lstTabelaPrecos = await recTabelaPrecos.Receber();
 
                 
                 ReceberPreco recPrecos = new ReceberPreco();
-                recPrecos.DadosConexao = JsonConn;
+                recPrecos.DadosConexao = json;
                 recPrecos.WebService = conn.hostConexao;
                 this.lstPrecos = await recPrecos.Receber();
                                
                 
                 ReceberQmc recQmc = new ReceberQmc();
-                recQmc.DadosConexao = JsonConn;
+                recQmc.DadosConexao = json;
                 recQmc.WebService = conn.hostConexao;
                 this.lstQmc = await recQmc.Receber();
 
@@ -765,59 +765,59 @@ namespace SyraDor.BD
             {
                 //composicao
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Composicao>();
-                var data = this.lstComposicao.result.Select(p => new DB.Local.MyDB.Composicao() { idComposto = p.idComposto, idComponente = p.idComponente, Qtde = p.qtde }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data);
+                var composicao = this.lstComposicao.result.Select(p => new DB.Local.MyDB.Composicao() { idComposto = p.idComposto, idComponente = p.idComponente, Qtde = p.qtde }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(composicao);
 
 
                 //configurações
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Configuracoes>();
-                var data1 = this.lstConfiguracoes.result.Select(p => new DB.Local.MyDB.Configuracoes() { grupo = p.grupo, chave = p.chave, valor = p.valor }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data1);
+                var configuracoes = this.lstConfiguracoes.result.Select(p => new DB.Local.MyDB.Configuracoes() { grupo = p.grupo, chave = p.chave, valor = p.valor }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(configuracoes);
 
                 //grupo produtos
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.GrupoProdutos>();
-                var data2 = this.lstGrupoProdutos.result.Select(p => new DB.Local.MyDB.GrupoProdutos() { idgrupoProduto = p.idgrupoProduto, tpRestaurante = p.tpRestaurante, tpFracionado = p.tpFracionado, descricao = p.descricao, tipo = p.tipo, comissaoVenda = p.comissaoVenda, fabricante = p.fabricante, impressora = p.impressora, ipImpressora = p.ipImpressora }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data2);
+                var grupoProdutos = this.lstGrupoProdutos.result.Select(p => new DB.Local.MyDB.GrupoProdutos() { idgrupoProduto = p.idgrupoProduto, tpRestaurante = p.tpRestaurante, tpFracionado = p.tpFracionado, descricao = p.descricao, tipo = p.tipo, comissaoVenda = p.comissaoVenda, fabricante = p.fabricante, impressora = p.impressora, ipImpressora = p.ipImpressora }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(grupoProdutos);
 
                 //Produtos
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Produtos>();
-                var data3 = this.lstProdutos.result.Select(P => new DB.Local.MyDB.Produtos() { idProduto = P.idProduto, idgrupoProduto = P.idgrupoProduto, nome = P.nome, descricao = P.descricao, referencia = P.referencia, codBarras = P.codBarras, localizacao = P.localizacao, cstICMS = P.cstICMS, pICMS = P.pICMS, tpManufatura = P.tpManufatura, un = P.un, valVenda = P.valVenda, valAquisicao = P.valAquisicao, custo = P.custo, valCompra = P.valCompra, estoque = P.estoque, tpOpcional = P.tpOpcional }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data3);
+                var produtos = this.lstProdutos.result.Select(P => new DB.Local.MyDB.Produtos() { idProduto = P.idProduto, idgrupoProduto = P.idgrupoProduto, nome = P.nome, descricao = P.descricao, referencia = P.referencia, codBarras = P.codBarras, localizacao = P.localizacao, cstICMS = P.cstICMS, pICMS = P.pICMS, tpManufatura = P.tpManufatura, un = P.un, valVenda = P.valVenda, valAquisicao = P.valAquisicao, custo = P.custo, valCompra = P.valCompra, estoque = P.estoque, tpOpcional = P.tpOpcional }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(produtos);
 
                 //operadores
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Operadores>();
-                var data4 = this.lstOperadores.result.Select(O => new DB.Local.MyDB.Operadores() { idOperador = O.idOperador, idPessoa = O.idPessoa, login = O.login, senha = O.senha, comissaoVenda = O.comissaoVenda }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data4);
+                var operadores = this.lstOperadores.result.Select(O => new DB.Local.MyDB.Operadores() { idOperador = O.idOperador, idPessoa = O.idPessoa, login = O.login, senha = O.senha, comissaoVenda = O.comissaoVenda }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(operadores);
 
                 //produtos_opcionais
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.ProdutosOpcionais>();
-                var data5 = this.lstProdutosOpcionais.result.Select(O => new DB.Local.MyDB.ProdutosOpcionais() { idProduto = O.idProduto, idOpcional = O.idOpcional }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data5);
+                var produtosOpcionais = this.lstProdutosOpcionais.result.Select(O => new DB.Local.MyDB.ProdutosOpcionais() { idProduto = O.idProduto, idOpcional = O.idOpcional }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(produtosOpcionais);
 
                 //Tamanho
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Tamanho>();
-                var data6 = this.lstTamanho.result.Select(T => new DB.Local.MyDB.Tamanho() { idTamanho = T.idTamanho, nome = T.nome, qtdeFatias = T.qtdeFatias, qtdeSabores = T.qtdeSabores }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data6);
+                var tamanhos = this.lstTamanho.result.Select(T => new DB.Local.MyDB.Tamanho() { idTamanho = T.idTamanho, nome = T.nome, qtdeFatias = T.qtdeFatias, qtdeSabores = T.qtdeSabores }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(tamanhos);
 
                 //produtos_tamanho
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.ProdutosTamanho>();
-                var data7 = this.lstProdutosTamanho.result.Select(P => new DB.Local.MyDB.ProdutosTamanho() { idProduto = P.idProduto, idTamanho = P.idTamanho, valor = P.valor }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data7);
+                var produtosTamanho = this.lstProdutosTamanho.result.Select(P => new DB.Local.MyDB.ProdutosTamanho() { idProduto = P.idProduto, idTamanho = P.idTamanho, valor = P.valor }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(produtosTamanho);
 
                 //tabela_precos
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.TabelaPrecos>();
-                var data8 = this.lstTabelaPrecos.result.Select(T => new DB.Local.MyDB.TabelaPrecos() { idTabelaPreco = T.idTabelaPreco, nome = T.nome, descricao = T.descricao, status = T.status }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data8);
+                var tabelaPrecos = this.lstTabelaPrecos.result.Select(T => new DB.Local.MyDB.TabelaPrecos() { idTabelaPreco = T.idTabelaPreco, nome = T.nome, descricao = T.descricao, status = T.status }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(tabelaPrecos);
 
                 //precos
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.Precos>();
-                var data9 = this.lstPrecos.result.Select(Pe => new DB.Local.MyDB.Precos() { idTabelaPreco = Pe.idTabelaPreco, idProduto = Pe.idProduto, qtde = Pe.qtde, valVenda = Pe.valVenda }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data9);
+                var precos = this.lstPrecos.result.Select(Pe => new DB.Local.MyDB.Precos() { idTabelaPreco = Pe.idTabelaPreco, idProduto = Pe.idProduto, qtde = Pe.qtde, valVenda = Pe.valVenda }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(precos);
                 
                 //qmc
                 DB.Local.MyDB.Conn.DeleteAll<DB.Local.MyDB.QMC>();
-                var data10 = this.lstQmc.result.Select(Q => new DB.Local.MyDB.QMC() { idQmc = Q.idQmc, tipo = Q.tipo, codMesaConta = Q.codMesaConta }).ToList();
-                DB.Local.MyDB.Conn.InsertAll(data10);
+                var qmc = this.lstQmc.result.Select(Q => new DB.Local.MyDB.QMC() { idQmc = Q.idQmc, tipo = Q.tipo, codMesaConta = Q.codMesaConta }).ToList();
+                DB.Local.MyDB.Conn.InsertAll(qmc);
             }
             catch (Exception e)
             {
