@@ -56,10 +56,10 @@ namespace SyraDor
                 }
             }
 
-            public RecyclerAdapter(List<Dados> users, Activity x)
+            public RecyclerAdapter(List<Dados> dados, Activity activity)
             {
-                items = users;
-                cont = x;
+                items = dados;
+                cont = activity;
             }
 
             public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
@@ -98,7 +98,7 @@ namespace SyraDor
                 };
 
                 background.LongClick += delegate {
-                    Utils.CreateAlert(cont, "", "Deseja visualizar a imagem?", "Sim", (object g, DialogClickEventArgs j) => 
+                    Utils.CreateAlert(cont, "", "Deseja visualizar a imagem?", "Sim", (object senderAlert, DialogClickEventArgs args) => 
                     {
                         int position = mRecyclerView.GetChildAdapterPosition(item);
                         IEnumerable<ProdutosImagem> imagens = DB.Local.MyDB.Conn.Table<ProdutosImagem>().AsEnumerable().Where(s => s.idProduto == items[position].idProduto);
@@ -150,9 +150,9 @@ namespace SyraDor
             LinearLayoutManager Manager = new LinearLayoutManager(this);
             mRecyclerView.SetLayoutManager(Manager);
 
-            List<string> Spinner = grupos.Select(y => y.descricao).OrderBy(y => y).ToList();
-            Spinner.Insert(0, "Tudo");
-            string[] arrayGrupos = Spinner.ToArray();
+            List<string> nomesGrupos = grupos.Select(y => y.descricao).OrderBy(y => y).ToList();
+            nomesGrupos.Insert(0, "Tudo");
+            string[] arrayGrupos = nomesGrupos.ToArray();
             var adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleSpinnerItem, arrayGrupos);
             adapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSpinnerDropDownItem);
             spinnerGrupos.Adapter = adapter;

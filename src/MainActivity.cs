@@ -63,7 +63,7 @@ namespace SyraDor
             //
             btnLogin.Click += LoginAutenticar;
             btnCancelar.Click += LoginCancelar;
-            btnSenha.Click += LoginSenttings;
+            btnSenha.Click += LoginSettings;
             btnAbout.Click += LoginAbout;
 
             checkLembrar.Click += LembrarSenha;
@@ -195,7 +195,7 @@ namespace SyraDor
         }
 
 
-        private void LoginSenttings(object sender, EventArgs e)
+        private void LoginSettings(object sender, EventArgs e)
         {
 
             if (operadores.Count() == 0)
@@ -242,7 +242,7 @@ namespace SyraDor
                             alertSenha.SetCancelable(false);
                             alertSenha.SetPositiveButton("Ok", (senderSenha, argsSenha) =>
                             {
-                                LoginSenttings(null,null);
+                                LoginSettings(null,null);
                             });
                             alertSenha.Show();
                         }

@@ -64,7 +64,7 @@ namespace SyraDor
             limpar.Click += Limpar;
             qtdMenos.Click += QuantidadeMenos;
             qtdMais.Click += QuantidadeMais;
-            pizza.Click += (e, s) =>
+            pizza.Click += (s, e) =>
             {
                 StartActivity(new Intent(this, typeof(Pizzas)));
             };
@@ -112,8 +112,8 @@ namespace SyraDor
             bObs.Click += Observacao;
             enviar = FindViewById<Button>(Resource.Id.enviar);
             enviar.Click += EnviarAsync;
-            Button btnOpicionais = FindViewById<Button>(Resource.Id.Adicionar);
-            btnOpicionais.Click += Adicionais;
+            Button btnOpcionais = FindViewById<Button>(Resource.Id.Adicionar);
+            btnOpcionais.Click += Adicionais;
             Button btnConferir = FindViewById<Button>(Resource.Id.Conferir);
             btnConferir.Click += Conferir;
             bAdicionar = FindViewById<Button>(Resource.Id.Adicionar);
@@ -309,10 +309,10 @@ namespace SyraDor
         {
             AlertDialog.Builder builder = new AlertDialog.Builder(this);
             builder.SetTitle("Informe a observação do produto");
-            View x = LayoutInflater.Inflate(Resource.Layout.ObservacaoAdicional, null);
-            var input = x.FindViewById<EditText>(Resource.Id.Descricao);
+            View view = LayoutInflater.Inflate(Resource.Layout.ObservacaoAdicional, null);
+            var input = view.FindViewById<EditText>(Resource.Id.Descricao);
             input.Text = venda.Item.obs ?? "";
-            builder.SetView(x);
+            builder.SetView(view);
             builder.SetCancelable(false);
             builder.SetPositiveButton("Ok", (senderAlert, args) =>
             {
@@ -372,8 +372,8 @@ namespace SyraDor
                                 var idV = Int32.Parse(OperacoesString.GetCodigoString(dialogView.FindViewById<Spinner>(Resource.Id.itemSelector).SelectedItem.ToString()));
                                 if (idV > 0)
                                 {
-                                    var i = venda.GetItemByID(idV);
-                                    venda.Item.SetVinculo(i);
+                                    var itemVinculo = venda.GetItemByID(idV);
+                                    venda.Item.SetVinculo(itemVinculo);
                                 }
                             }
                             catch { }

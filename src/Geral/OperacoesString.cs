@@ -121,8 +121,8 @@ namespace SyraDor.Geral
 
         public static Bitmap MostrarImagem(string base64)
         {
-            byte[] tempo = Base64.Decode(base64, Base64Flags.Default);
-            return BitmapFactory.DecodeByteArray(tempo, 0, tempo.Length);
+            byte[] bytes = Base64.Decode(base64, Base64Flags.Default);
+            return BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length);
         }
 
         public static Coordenada Coordenadas(string Valor)
